@@ -63,7 +63,7 @@ namespace WeatherGB.Example
             int vertices = weather != null ? weather.GetComponent<MeshFilter>().sharedMesh.vertexCount : 0;
             Light sun = Object.FindObjectsOfType<Light>().First(l => l.name == "Sun");
             string sounds = string.Join(", ", Object.FindObjectsOfType<AudioSource>().Where(s => s.isPlaying).Select(s => s.clip.name));
-            return $"{sceneName}: {vertices} weather vertices, {ActiveSplashes()} splashes, {FogQuads().Length} fog quads, " +
+            return $"{sceneName}: {vertices} weather vertices, {ActiveSplashes().Length} splashes, {FogQuads().Length} fog quads, " +
                    $"sun {sun.intensity:F2}, ambient {RenderSettings.ambientLight}, fog {(RenderSettings.fog ? "on" : "off")}, " +
                    $"sounds [{sounds}]";
         }
@@ -72,7 +72,7 @@ namespace WeatherGB.Example
         public static GameObject[] FogQuads() =>
             Object.FindObjectsOfType<GameObject>().Where(go => go.name == "Quad" && go.transform.localScale.x > 10f).ToArray();
 
-        public static int ActiveSplashes() =>
-            Object.FindObjectsOfType<GameObject>().Count(go => go.name == "Quad" && go.transform.localScale.x < 2f && go.activeSelf);
+        public static GameObject[] ActiveSplashes() =>
+            Object.FindObjectsOfType<GameObject>().Where(go => go.name == "Quad" && go.transform.localScale.x < 2f && go.activeSelf).ToArray();
     }
 }

@@ -16,11 +16,7 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 
         public int Length => _items.Length;
 
-        public T this[int index]
-        {
-            get => _items[index];
-            set => _items[index] = value;
-        }
+        public T this[int index] => _items[index];
 
         public static implicit operator Il2CppReferenceArray<T>(T[] items) => items == null ? null : new Il2CppReferenceArray<T>(items);
 

@@ -91,11 +91,18 @@ namespace WeatherGB.Tests
             Game game = new Game("Rain");
             game.Load("Trawler");
             game.Run(2f);
-            Assert.True(StockScene.ActiveSplashes() > 0);
+            Assert.InRange(StockScene.ActiveSplashes().Length, 1, 32);
+            MaterialPropertyBlock block = new MaterialPropertyBlock();
+            foreach (GameObject splash in StockScene.ActiveSplashes())
+            {
+                splash.GetComponent<MeshRenderer>().GetPropertyBlock(block);
+                Assert.InRange(block.GetColor(Shader.PropertyToID("_Color")).a, 0.001f, 0.78f);
+                Assert.InRange(splash.transform.localScale.x, 0.08f, 1.25f);
+            }
 
             game.Load("Girders");
             game.Run(2f);
-            Assert.Equal(0, StockScene.ActiveSplashes());
+            Assert.Empty(StockScene.ActiveSplashes());
         }
 
         // A drop that lands parks 0.22 above the surface it hit, ground or water, and fades.
