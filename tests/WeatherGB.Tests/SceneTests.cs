@@ -123,6 +123,19 @@ namespace WeatherGB.Tests
             Assert.Contains(dying, p => InWater(p) && Mathf.Abs(p.y - 1.22f) < 0.01f);
         }
 
+        // Probes are capped at 64 a frame, so in the first frames few drops know where to land.
+        [Fact]
+        public void SurfaceProbesAreCappedPerFrame()
+        {
+            Game game = new Game("Rain");
+            Random.InitState(11);
+            game.Load("Trawler");
+            game.Run(10f / 60f);
+            Mesh mesh = Game.FindObject("WeatherMeshSystem").GetComponent<MeshFilter>().sharedMesh;
+            // Uncapped, about a hundred drops have landed by now.
+            Assert.InRange(Enumerable.Range(0, 2100).Count(i => mesh.colors[i * 4].a < 0.9f), 1, 50);
+        }
+
         private static bool InWater(Vector3 p) => p.x > 15f && p.x < 45f && p.z > 15f && p.z < 45f;
 
         [Fact]
