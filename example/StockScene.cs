@@ -25,7 +25,7 @@ namespace WeatherGB.Example
             groundMat.SetFloat("_BumpScale", 1f);
             groundMat.SetFloat("_Glossiness", 0.5f);
             groundMat.SetFloat("_Metallic", 0f);
-            GameObject ground = Box("Ground", new Vector3(0f, -1f, 0f), new Vector3(400f, 2f, 400f), groundMat);
+            Box("Ground", new Vector3(0f, -1f, 0f), new Vector3(400f, 2f, 400f), groundMat);
 
             Material waterMat = new Material(Shader.Find("Standard")) { name = "Water" };
             waterMat.SetColor("_EmissionColor", new Color(0f, 0f, 0f));
@@ -59,14 +59,17 @@ namespace WeatherGB.Example
         // One line of what the scene holds, since no renderer draws it.
         public static string Describe(string sceneName)
         {
-            GameObject weather = Object.FindObjectsOfType<GameObject>().FirstOrDefault(go => go.name == "WeatherMeshSystem");
-            int vertices = weather != null ? weather.GetComponent<MeshFilter>().sharedMesh.vertexCount : 0;
+            int vertices = WeatherMesh()?.vertexCount ?? 0;
             Light sun = Object.FindObjectsOfType<Light>().First(l => l.name == "Sun");
             string sounds = string.Join(", ", Object.FindObjectsOfType<AudioSource>().Where(s => s.isPlaying).Select(s => s.clip.name));
             return $"{sceneName}: {vertices} weather vertices, {ActiveSplashes().Length} splashes, {FogQuads().Length} fog quads, " +
                    $"sun {sun.intensity:F2}, ambient {RenderSettings.ambientLight}, fog {(RenderSettings.fog ? "on" : "off")}, " +
                    $"sounds [{sounds}]";
         }
+
+        // The one mesh the falling rain, snow or ash is written into; null with no weather.
+        public static Mesh WeatherMesh() =>
+            Object.FindObjectsOfType<GameObject>().FirstOrDefault(go => go.name == "WeatherMeshSystem")?.GetComponent<MeshFilter>().sharedMesh;
 
         // The mod's quads: fog billows are scaled 22 to 42, splashes stay under 2.
         public static GameObject[] FogQuads() =>

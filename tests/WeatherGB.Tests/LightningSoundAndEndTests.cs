@@ -14,6 +14,8 @@ namespace WeatherGB.Tests
 
         private static GameObject Bolt => Game.FindObject("WeatherLightning");
 
+        private static AudioSource PlayingLoop => Object.FindObjectsOfType<AudioSource>().SingleOrDefault(s => s.isPlaying);
+
         private static AudioSource Thunder => Object.FindObjectsOfType<AudioSource>().Single(s => s.oneShotClip != null);
 
         private static void RunUntilStrike(Game game, float seconds)
@@ -116,7 +118,7 @@ namespace WeatherGB.Tests
         {
             Game game = new Game(weather, "Day", "rainloop.wav", "snowloop.wav", "thunder 1.wav", "thunder 2.wav", "far thunder.wav", "wind.wav");
             game.Load(map);
-            AudioSource playing = Object.FindObjectsOfType<AudioSource>().SingleOrDefault(s => s.isPlaying);
+            AudioSource playing = PlayingLoop;
 
             Assert.Equal(loop, playing?.clip.name);
             if (loop == null) return;
@@ -136,7 +138,7 @@ namespace WeatherGB.Tests
             Game game = new Game("Rain");
             Game.WriteWav("Mods/rainloop.wav", format, bits, Game.Samples);
             game.Load("Roof");
-            AudioClip clip = Object.FindObjectsOfType<AudioSource>().Single(s => s.isPlaying).clip;
+            AudioClip clip = PlayingLoop.clip;
             float[] samples = new float[clip.samples];
             clip.GetData(samples, 0);
 
@@ -159,7 +161,7 @@ namespace WeatherGB.Tests
             }
             game.Load("Roof");
 
-            Assert.DoesNotContain(Object.FindObjectsOfType<AudioSource>(), s => s.isPlaying);
+            Assert.Null(PlayingLoop);
         }
 
         [Theory]
@@ -191,7 +193,7 @@ namespace WeatherGB.Tests
             Light sun = Game.Find<Light>("Sun");
             Quaternion sunRotation = Quaternion.Euler(50f, -30f, 0f);
             Material ground = Game.GroundMaterial, water = Game.Find<MeshRenderer>("Water").sharedMaterial;
-            AudioSource loop = Object.FindObjectsOfType<AudioSource>().Single(s => s.isPlaying);
+            AudioSource loop = PlayingLoop;
             game.Run(0.1f, pressFrame: 1);
             game.Load("Docks");
 

@@ -14,7 +14,10 @@ namespace WeatherGB.Tests
 
         private static Transform Camera => UnityEngine.Camera.main.transform;
 
-        private static Vector3[] WeatherVertices => Game.FindObject("WeatherMeshSystem").GetComponent<MeshFilter>().sharedMesh.vertices;
+        private static Vector3[] WeatherVertices => StockScene.WeatherMesh().vertices;
+
+        // Rain drops fading on a surface: their colour drops below the falling 0.95 alpha.
+        private static int[] DyingDrops(Mesh mesh) => Enumerable.Range(0, 2100).Where(i => mesh.colors[i * 4].a < 0.9f).ToArray();
 
         [Fact]
         public void IndoorMapGetsInteriorLightingNormalMapsAndPostProcessing()
@@ -112,9 +115,8 @@ namespace WeatherGB.Tests
             Game game = new Game("Rain");
             game.Load("Trawler");
             game.Run(2f);
-            Mesh mesh = Game.FindObject("WeatherMeshSystem").GetComponent<MeshFilter>().sharedMesh;
-            var dying = Enumerable.Range(0, 2100)
-                .Where(i => mesh.colors[i * 4].a < 0.9f)
+            Mesh mesh = StockScene.WeatherMesh();
+            var dying = DyingDrops(mesh)
                 .Select(i => (mesh.vertices[i * 4] + mesh.vertices[i * 4 + 1] + mesh.vertices[i * 4 + 2] + mesh.vertices[i * 4 + 3]) * 0.25f + Camera.position)
                 .ToList();
 
@@ -131,9 +133,8 @@ namespace WeatherGB.Tests
             Random.InitState(11);
             game.Load("Trawler");
             game.Run(10f / 60f);
-            Mesh mesh = Game.FindObject("WeatherMeshSystem").GetComponent<MeshFilter>().sharedMesh;
             // Uncapped, about a hundred drops have landed by now.
-            Assert.InRange(Enumerable.Range(0, 2100).Count(i => mesh.colors[i * 4].a < 0.9f), 1, 50);
+            Assert.InRange(DyingDrops(StockScene.WeatherMesh()).Length, 1, 50);
         }
 
         private static bool InWater(Vector3 p) => p.x > 15f && p.x < 45f && p.z > 15f && p.z < 45f;
