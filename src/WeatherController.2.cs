@@ -222,7 +222,7 @@ namespace WeatherGB
 
         // Pre-flash values captured at flash start so a second strike landing during
         // the fade doesn't capture the already-elevated lighting as the new baseline.
-        private float _preFlashIntensity = 1f;
+        private readonly List<float> _preFlashIntensities = new List<float>();
         private Color _preFlashAmbient = Color.white;
 
         // ---- Thunder ----
@@ -2724,8 +2724,8 @@ namespace WeatherGB
                     // Cache pre-flash values only at the start of a flash sequence.
                     // A second strike landing during the fade won't capture the
                     // already-elevated lighting as its "pre-flash" baseline.
-                    _preFlashIntensity = (_directionalLights.Count > 0 && _directionalLights[0] != null)
-                        ? _directionalLights[0].intensity : 1f;
+                    _preFlashIntensities.Clear();
+                    foreach (Light L in _directionalLights) _preFlashIntensities.Add(L != null ? L.intensity : 1f);
                     _preFlashAmbient = RenderSettings.ambientLight;
                     _thunderActive = true;
                 }
@@ -2751,11 +2751,10 @@ namespace WeatherGB
             float curveValue = ThunderCurve(elapsed);
 
             float intensityBoost = 7.0f * curveValue;
-            float currentIntensity = _preFlashIntensity + intensityBoost;
             Color ambientFlash = new Color(0.62f, 0.82f, 1f);
             Color currentAmbient = Color.Lerp(_preFlashAmbient, ambientFlash, curveValue);
 
-            SetLighting(currentIntensity, currentAmbient);
+            SetLighting(intensityBoost, currentAmbient);
             SetBoltIntensity(curveValue);
 
             // Flicker: regenerate bolt geometry at fixed intervals so it
@@ -2772,7 +2771,7 @@ namespace WeatherGB
 
             if (elapsed >= FLASH_DURATION)
             {
-                SetLighting(_preFlashIntensity, _preFlashAmbient);
+                SetLighting(0f, _preFlashAmbient);
                 SetBoltIntensity(0f);
                 if (_boltGo != null) _boltGo.SetActive(false);
                 _thunderActive = false;
@@ -3124,13 +3123,13 @@ namespace WeatherGB
             if (_thunderActive) UpdateThunderFade(dt);
         }
 
-        private void SetLighting(float intensity, Color ambient)
+        private void SetLighting(float boost, Color ambient)
         {
             int count = _directionalLights.Count;
             for (int i = 0; i < count; i++)
             {
                 Light L = _directionalLights[i];
-                if (L != null) L.intensity = intensity;
+                if (L != null) L.intensity = _preFlashIntensities[i] + boost;
             }
             RenderSettings.ambientLight = ambient;
         }

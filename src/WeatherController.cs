@@ -224,10 +224,10 @@ public class WeatherController
     private float _originalAmbientIntensity   = 1f;
     private float _originalReflectionIntensity = 1f;
     /// <summary>
-    /// Light intensity and ambient colour just before a lightning flash; the flash adds to these
-    /// and finally restores them.
+    /// Each directional light's intensity and the ambient colour just before a lightning flash;
+    /// the flash adds to these and finally restores them.
     /// </summary>
-    private float _preFlashIntensity          = 1f;
+    private readonly List<float> _preFlashIntensities = new List<float>();
     private Color _preFlashAmbient            = Color.white;
 
     /// <summary>
@@ -2212,12 +2212,10 @@ public class WeatherController
             // flash is playing.
             if (!_thunderActive && Time.time >= _nextThunderTime)
             {
-                // The pre-flash level comes from the first directional light only, and SetLighting
-                // applies it to every light, so all directional lights share one intensity during
-                // and after the flash.
-                _preFlashIntensity = (_directionalLights.Count > 0 && _directionalLights[0] != null)
-                    ? _directionalLights[0].intensity
-                    : 1f;
+                // Each directional light keeps its own pre-flash level, so every light returns to
+                // its own intensity after the flash.
+                _preFlashIntensities.Clear();
+                foreach (Light l in _directionalLights) _preFlashIntensities.Add(l != null ? l.intensity : 1f);
                 _preFlashAmbient = RenderSettings.ambientLight;
                 _thunderActive   = true;
                 _thunderStartTime = Time.time;
@@ -2240,15 +2238,14 @@ public class WeatherController
                 float elapsed = Time.time - _thunderStartTime;
                 float t0      = ThunderCurve(elapsed);
                 float boost   = 7f * t0;
-                float newInt  = _preFlashIntensity + boost;
                 Color newAmb  = Color.Lerp(_preFlashAmbient, Color.white, t0);
-                SetLighting(newInt, newAmb);
+                SetLighting(boost, newAmb);
 
                 // After FLASH_DURATION the pre-flash values are set back and the next strike is
                 // scheduled 14 to 28 seconds later.
                 if (elapsed >= FLASH_DURATION)
                 {
-                    SetLighting(_preFlashIntensity, _preFlashAmbient);
+                    SetLighting(0f, _preFlashAmbient);
                     _thunderActive   = false;
                     _nextThunderTime = Time.time + UnityEngine.Random.Range(14f, 28f);
                 }
@@ -2257,15 +2254,16 @@ public class WeatherController
     }
 
     /// <summary>
-    /// Sets every recorded directional light to one intensity and replaces the ambient colour.
+    /// Sets every recorded directional light to its pre-flash intensity plus a boost and replaces
+    /// the ambient colour.
     /// </summary>
-    private void SetLighting(float intensity, Color ambient)
+    private void SetLighting(float boost, Color ambient)
     {
         int count = _directionalLights.Count;
         for (int i = 0; i < count; i++)
         {
             Light l = _directionalLights[i];
-            if (l != null) l.intensity = intensity;
+            if (l != null) l.intensity = _preFlashIntensities[i] + boost;
         }
         RenderSettings.ambientLight = ambient;
     }

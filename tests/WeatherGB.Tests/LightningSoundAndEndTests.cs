@@ -3,6 +3,8 @@ using System.IO;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.Rendering;
+using UnityEngine.SceneManagement;
+using WeatherGB.Example;
 using Xunit;
 
 namespace WeatherGB.Tests
@@ -81,6 +83,25 @@ namespace WeatherGB.Tests
             Assert.True(boost.Skip(dip).Take(5).Max() > 6f);
             Assert.Equal(0f, boost.Last());
             Assert.Equal(preAmbient, RenderSettings.ambientLight);
+        }
+
+        // Day lighting keeps each directional light's own intensity, and so does the flash.
+        [Fact]
+        public void FlashGivesEachDirectionalLightItsOwnIntensityBack()
+        {
+            Game game = new Game("Rain", "Day");
+            SceneManager.LoadScene("Containers");
+            StockScene.Build();
+            Light moon = new GameObject("Moon").AddComponent<Light>();
+            moon.type = LightType.Directional;
+            moon.intensity = 0.3f;
+            game.Mod.OnSceneWasLoaded(0, "Containers");
+            Light sun = Game.Find<Light>("Sun");
+            float preFlash = sun.intensity;
+
+            game.Run(1.3f, pressFrame: 1);
+            Assert.Equal(preFlash, sun.intensity);
+            Assert.Equal(0.3f, moon.intensity);
         }
 
         [Fact]
