@@ -2013,7 +2013,7 @@ namespace WeatherGB
                 Il2CppReferenceArray<Material> mats = renderer.sharedMaterials;
                 if (mats == null) continue;
 
-                bool isMeshRenderer = renderer is MeshRenderer;
+                bool isMeshRenderer = renderer.TryCast<MeshRenderer>() != null;
 
                 foreach (Material mat in mats)
                 {

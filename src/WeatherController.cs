@@ -1291,7 +1291,7 @@ public class WeatherController
 
             Il2CppReferenceArray<Material> sharedMats = r.sharedMaterials;
             if (sharedMats == null) continue;
-            bool isMeshRenderer = (r is MeshRenderer);
+            bool isMeshRenderer = (r.TryCast<MeshRenderer>() != null);
 
             foreach (Material mat in sharedMats)
             {

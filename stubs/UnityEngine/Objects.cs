@@ -4,6 +4,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Il2CppInterop.Runtime.InteropTypes;
 
 namespace UnityEngine
 {
@@ -11,7 +12,7 @@ namespace UnityEngine
 
     public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
 
-    public class Object
+    public class Object : Il2CppObjectBase
     {
         // Every live GameObject and component, in creation order.
         internal static readonly List<Object> Live = new List<Object>();
