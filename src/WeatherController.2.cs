@@ -196,10 +196,15 @@ namespace WeatherGB
         private float _originalReflectionIntensity = 1f;
         private Color _originalAmbientColor;
         private AmbientMode _originalAmbientMode;
+        private bool _originalFog;
+        private FogMode _originalFogMode;
+        private Color _originalFogColor;
+        private float _originalFogDensity;
         private bool _lightsCached;
         private readonly HashSet<Material> _modifiedMaterials = new HashSet<Material>();
         private readonly Dictionary<Material, Color> _originalWaterEmission = new Dictionary<Material, Color>();
         private readonly Dictionary<Material, Color> _originalWaterFoam = new Dictionary<Material, Color>();
+        private readonly Dictionary<Material, Material> _originalWaterMaterials = new Dictionary<Material, Material>();
         // Originals for the interior + surface material tweaks. Cached per material
         // on first touch so Destroy can restore everything.
         private readonly Dictionary<Material, float> _originalBumpScales = new Dictionary<Material, float>();
@@ -231,6 +236,7 @@ namespace WeatherGB
         private float _nextThunderTime;
         private readonly List<AudioClip> _thunderClips = new List<AudioClip>();
         private GameObject _audioHost;
+        private readonly List<GameObject> _headlights = new List<GameObject>();
         private AudioSource _weatherAudioSource;
         private AudioSource _thunderAudioSource;
         private AudioClip _weatherClip;
@@ -1184,6 +1190,10 @@ namespace WeatherGB
             _originalAmbientIntensity = RenderSettings.ambientIntensity;
             _originalReflectionIntensity = RenderSettings.reflectionIntensity;
             _originalAmbientMode = RenderSettings.ambientMode;
+            _originalFog = RenderSettings.fog;
+            _originalFogMode = RenderSettings.fogMode;
+            _originalFogColor = RenderSettings.fogColor;
+            _originalFogDensity = RenderSettings.fogDensity;
             _lightsCached = true;
         }
 
@@ -2026,6 +2036,7 @@ namespace WeatherGB
                     if (isWater)
                     {
                         // Cache original values so unapply can restore them exactly.
+                        if (!_originalWaterMaterials.ContainsKey(mat)) _originalWaterMaterials[mat] = new Material(mat);
                         if (!_originalWaterEmission.ContainsKey(mat) && mat.HasProperty("_EmissionColor"))
                             _originalWaterEmission[mat] = mat.GetColor("_EmissionColor");
                         if (!_originalWaterFoam.ContainsKey(mat) && mat.HasProperty("_FoamColor"))
@@ -2388,8 +2399,8 @@ namespace WeatherGB
         }
 
         // Truck maps get a pair of spot headlights (WeatherHeadlightL/R) on every
-        // object named "cab" or "truck". They live in the scene and are not removed
-        // by Destroy.
+        // object named "cab" or "truck". They live in the scene until Destroy removes
+        // them.
         private void SpawnHeadlights()
         {
             if (!_sceneName.Contains("truck"))
@@ -2419,6 +2430,7 @@ namespace WeatherGB
         private void CreateHeadlight(Transform parent, Vector3 localPos, string name)
         {
             GameObject go = new GameObject(name);
+            _headlights.Add(go);
             go.transform.SetParent(parent, false);
             go.transform.localPosition = localPos;
             go.transform.localRotation = Quaternion.Euler(15f, 0f, 0f);
@@ -3210,6 +3222,12 @@ namespace WeatherGB
                 _buoyBeacon = null;
             }
 
+            foreach (var kv in _originalWaterMaterials)
+            {
+                if (kv.Key != null) kv.Key.CopyPropertiesFromMaterial(kv.Value);
+                UnityEngine.Object.Destroy(kv.Value);
+            }
+            _originalWaterMaterials.Clear();
             foreach (var kv in _originalWaterEmission)
                 if (kv.Key != null && kv.Key.HasProperty("_EmissionColor")) kv.Key.SetColor("_EmissionColor", kv.Value);
             foreach (var kv in _originalWaterFoam)
@@ -3233,9 +3251,16 @@ namespace WeatherGB
             RenderSettings.ambientLight = _originalAmbientColor;
             RenderSettings.ambientIntensity = _originalAmbientIntensity;
             RenderSettings.reflectionIntensity = _originalReflectionIntensity;
-            RenderSettings.fog = false;
+            RenderSettings.fog = _originalFog;
+            RenderSettings.fogMode = _originalFogMode;
+            RenderSettings.fogColor = _originalFogColor;
+            RenderSettings.fogDensity = _originalFogDensity;
 
             RestoreGameFogGlobals();
+
+            foreach (GameObject hl in _headlights)
+                if (hl != null) UnityEngine.Object.Destroy(hl);
+            _headlights.Clear();
 
             if (_audioHost != null)
             {

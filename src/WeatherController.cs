@@ -175,19 +175,24 @@ public class WeatherController
     private MaterialPropertyBlock _splashPropertyBlock;
 
     /// <summary>
-    /// Ambient settings captured once by FindDirectionalLights before any preset changes them;
+    /// Ambient and fog settings captured once by FindDirectionalLights before any preset changes them;
     /// Destroy writes them back.
     /// </summary>
     private Color           _originalAmbientColor;
     private AmbientMode     _originalAmbientMode;
+    private bool            _originalFog;
+    private FogMode         _originalFogMode;
+    private Color           _originalFogColor;
+    private float           _originalFogDensity;
     private bool            _lightsCached;
     private readonly List<Light> _directionalLights = new List<Light>();
     /// <summary>
-    /// Per-light intensity and colour as first seen, keyed by Light so Destroy can restore each
-    /// light individually.
+    /// Per-light intensity, colour and shadow strength as first seen, keyed by Light so Destroy
+    /// can restore each light individually.
     /// </summary>
     private readonly Dictionary<Light, float> _originalIntensities = new Dictionary<Light, float>();
     private readonly Dictionary<Light, Color> _originalColors = new Dictionary<Light, Color>();
+    private readonly Dictionary<Light, float> _originalShadowStrength = new Dictionary<Light, float>();
 
     /// <summary>
     /// Snapshot of the shader fog globals taken in the constructor before any SetGameFog call.
@@ -211,6 +216,7 @@ public class WeatherController
     /// </summary>
     private readonly Dictionary<Material, Color> _originalWaterEmission = new Dictionary<Material, Color>();
     private readonly Dictionary<Material, Color> _originalWaterFoam = new Dictionary<Material, Color>();
+    private readonly Dictionary<Material, Material> _originalWaterMaterials = new Dictionary<Material, Material>();
     private readonly Dictionary<Material, float> _originalBumpScales = new Dictionary<Material, float>();
     private readonly Dictionary<Material, float> _originalNormalScales = new Dictionary<Material, float>();
     private readonly Dictionary<Material, float> _originalDetailNormalScales = new Dictionary<Material, float>();
@@ -239,6 +245,7 @@ public class WeatherController
     private float       _thunderStartTime;
     private float       _nextThunderTime;
     private GameObject  _audioHost;
+    private readonly List<GameObject> _headlights = new List<GameObject>();
     private AudioSource _weatherAudioSource;
     private AudioSource _thunderAudioSource;
     private AudioClip   _weatherClip;
@@ -799,8 +806,8 @@ public class WeatherController
 
     /// <summary>
     /// Runs once per instance because of _lightsCached; each directional light's first-seen
-    /// intensity and colour are stored, and the ambient and reflection settings are captured as
-    /// they are now.
+    /// intensity, colour and shadow strength are stored, and the ambient, reflection and fog
+    /// settings are captured as they are now.
     /// </summary>
     private void FindDirectionalLights()
     {
@@ -815,6 +822,7 @@ public class WeatherController
                 {
                     _originalIntensities[l]     = l.intensity;
                     _originalColors[l]          = l.color;
+                    _originalShadowStrength[l]  = l.shadowStrength;
                     _originalLightIntensity     = l.intensity;
                 }
             }
@@ -823,6 +831,10 @@ public class WeatherController
         _originalAmbientIntensity   = RenderSettings.ambientIntensity;
         _originalReflectionIntensity = RenderSettings.reflectionIntensity;
         _originalAmbientMode        = RenderSettings.ambientMode;
+        _originalFog                = RenderSettings.fog;
+        _originalFogMode            = RenderSettings.fogMode;
+        _originalFogColor           = RenderSettings.fogColor;
+        _originalFogDensity         = RenderSettings.fogDensity;
         _lightsCached               = true;
     }
 
@@ -1299,11 +1311,11 @@ public class WeatherController
                 string matName = mat.name.ToLower();
                 bool isWaterMat = matName.Contains("water") || matName.Contains("ocean") || matName.Contains("sea") || matName.Contains("foam");
 
-                // For water only _EmissionColor and _FoamColor originals are recorded for Destroy;
-                // the keyword and the other colour and float properties set here have no stored
-                // originals.
+                // For water a copy of the whole material is kept for Destroy, besides the
+                // _EmissionColor and _FoamColor originals.
                 if (isWaterContext || isWaterMat)
                 {
+                    if (!_originalWaterMaterials.ContainsKey(mat)) _originalWaterMaterials[mat] = new Material(mat);
                     if (!_originalWaterEmission.ContainsKey(mat) && mat.HasProperty("_EmissionColor")) _originalWaterEmission[mat] = mat.GetColor("_EmissionColor");
                     if (!_originalWaterFoam.ContainsKey(mat) && mat.HasProperty("_FoamColor")) _originalWaterFoam[mat] = mat.GetColor("_FoamColor");
 
@@ -1435,6 +1447,7 @@ public class WeatherController
     private void CreateHeadlight(Transform parent, Vector3 localPos, string name)
     {
         GameObject hlGo           = new GameObject(name);
+        _headlights.Add(hlGo);
         hlGo.transform.SetParent(parent, false);
         hlGo.transform.localPosition = localPos;
         hlGo.transform.localRotation = Quaternion.Euler(15f, 0f, 0f);
@@ -2304,19 +2317,26 @@ public class WeatherController
         if (_splashMaterial != null) { UnityEngine.Object.Destroy(_splashMaterial); _splashMaterial = null; }
         if (_fogMaterial != null) { UnityEngine.Object.Destroy(_fogMaterial); _fogMaterial = null; }
 
-        // Each light gets its own first-seen intensity and colour back, which also undoes any
-        // flash still in progress.
+        // Each light gets its own first-seen intensity, colour and shadow strength back, which
+        // also undoes any flash still in progress.
         foreach (var kvp in _originalIntensities)
         {
             if (kvp.Key != null)
             {
                 kvp.Key.intensity = kvp.Value;
                 if (_originalColors.TryGetValue(kvp.Key, out var c)) kvp.Key.color = c;
+                if (_originalShadowStrength.TryGetValue(kvp.Key, out var ss)) kvp.Key.shadowStrength = ss;
             }
         }
 
-        // Water colours are written back only where the material still exists and has the
-        // property.
+        // Water materials get all their properties and keywords back from their copies; the
+        // colours are written back only where the material still exists and has the property.
+        foreach (var kvp in _originalWaterMaterials)
+        {
+            if (kvp.Key != null) kvp.Key.CopyPropertiesFromMaterial(kvp.Value);
+            UnityEngine.Object.Destroy(kvp.Value);
+        }
+        _originalWaterMaterials.Clear();
         foreach (var kvp in _originalWaterEmission) { if (kvp.Key != null && kvp.Key.HasProperty("_EmissionColor")) kvp.Key.SetColor("_EmissionColor", kvp.Value); }
         foreach (var kvp in _originalWaterFoam) { if (kvp.Key != null && kvp.Key.HasProperty("_FoamColor")) kvp.Key.SetColor("_FoamColor", kvp.Value); }
         _originalWaterEmission.Clear();
@@ -2334,15 +2354,20 @@ public class WeatherController
         RestoreFloatProperties(_originalRoughness, "_Roughness");
         _modifiedMaterials.Clear();
 
-        // Ambient settings return to the values captured by FindDirectionalLights, while Unity fog
-        // is switched off.
+        // Ambient and fog settings return to the values captured by FindDirectionalLights.
         RenderSettings.ambientMode = _originalAmbientMode;
         RenderSettings.ambientLight = _originalAmbientColor;
         RenderSettings.ambientIntensity = _originalAmbientIntensity;
         RenderSettings.reflectionIntensity = _originalReflectionIntensity;
-        RenderSettings.fog = false;
+        RenderSettings.fog = _originalFog;
+        RenderSettings.fogMode = _originalFogMode;
+        RenderSettings.fogColor = _originalFogColor;
+        RenderSettings.fogDensity = _originalFogDensity;
         
         RestoreGameFogGlobals();
+
+        foreach (GameObject hl in _headlights) { if (hl != null) UnityEngine.Object.Destroy(hl); }
+        _headlights.Clear();
 
         // Both sources are stopped before the host object is destroyed.
         if (_audioHost != null)

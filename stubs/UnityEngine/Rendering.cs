@@ -53,6 +53,8 @@ namespace UnityEngine
 
         public Material(Shader shader) { this.shader = shader; }
 
+        public Material(Material source) : this(source.shader) { CopyPropertiesFromMaterial(source); }
+
         public Shader shader { get; set; }
         public int renderQueue { get; set; } = 2000;
 
@@ -67,6 +69,16 @@ namespace UnityEngine
         public Texture GetTexture(string name) => _props.TryGetValue(Shader.PropertyToID(name), out object v) ? v as Texture : null;
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
         public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
+
+        // Values, keywords and render queue, as the engine copies them.
+        public void CopyPropertiesFromMaterial(Material mat)
+        {
+            _props.Clear();
+            foreach (var kv in mat._props) _props[kv.Key] = kv.Value;
+            _keywords.Clear();
+            _keywords.UnionWith(mat._keywords);
+            renderQueue = mat.renderQueue;
+        }
     }
 
     public class MaterialPropertyBlock
