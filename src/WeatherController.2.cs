@@ -455,9 +455,9 @@ namespace WeatherGB
                 hideFlags = HideFlags.HideAndDontSave
             };
             Color fogCol = _type == WeatherType.Snow ? new Color(0.9f, 0.82f, 0.85f, 0.12f) :
-                           (_timeOfDay == TimeOfDay.Night ? new Color(0.02f, 0.03f, 0.08f, PRETTY_SATURATION) :
-                           (_timeOfDay == TimeOfDay.Evening ? new Color(0.42f, MATERIAL_BLEND, PRETTY_SATURATION, 0.12f) :
-                           (_type == WeatherType.Rain ? new Color(0.08f, 0.12f, RAIN_DEATH_LIFT, 0.12f) : new Color(0.12f, 0.08f, BOLT_ANIM_INTERVAL, 0.12f))));
+                           (_timeOfDay == TimeOfDay.Night ? new Color(0.02f, 0.03f, 0.08f, 0.18f) :
+                           (_timeOfDay == TimeOfDay.Evening ? new Color(0.42f, 0.3f, 0.18f, 0.12f) :
+                           (_type == WeatherType.Rain ? new Color(0.08f, 0.12f, 0.22f, 0.12f) : new Color(0.12f, 0.08f, 0.06f, 0.12f))));
             _fogMaterial.SetTexture(_mainTexPropID, _softCircleTex);
             _fogMaterial.SetTexture(_altMainTexPropID, _softCircleTex);
             _fogMaterial.SetColor(_colorPropID, fogCol);
@@ -781,7 +781,7 @@ namespace WeatherGB
                 // Strike directly in front of the camera, converted to the half-extents
                 // of the view frustum at that distance. Anchoring the bolt and its light
                 // to the camera itself is what guarantees the flash reads from any angle.
-                float dist = UnityEngine.Random.Range(BOX_H_UP, 68f);
+                float dist = UnityEngine.Random.Range(45f, 68f);
                 float halfH = dist * Mathf.Tan(_mainCamera.fieldOfView * 0.5f * Mathf.Deg2Rad);
                 float halfW = halfH *_mainCamera.aspect;
 
@@ -1065,7 +1065,7 @@ namespace WeatherGB
         private List<Vector3> GetPoly()
         {
             int count = _freePolys.Count;
-            var poly = count > 0 ? _freePolys[count - 1] : new List<Vector3>(MAX_SPLASHES);
+            var poly = count > 0 ? _freePolys[count - 1] : new List<Vector3>(32);
             if (count > 0) _freePolys.RemoveAt(count - 1);
             poly.Clear();
             _activePolys.Add(poly);
@@ -1445,7 +1445,7 @@ namespace WeatherGB
 
         private static bool IsGreenish(Color c)
         {
-            return c.g > RAIN_DEATH_LIFT && c.g > c.r * 1.05f && c.g > c.b * 1.05f;
+            return c.g > 0.22f && c.g > c.r * 1.05f && c.g > c.b * 1.05f;
         }
 
         private static LightPreset[] GetMapPresets(string key, TimeOfDay tod)
@@ -1469,23 +1469,23 @@ namespace WeatherGB
             {
                 return new[]
                 {
-                    LP("Clear Sky", "#fff4dc", 1.35f, SHADOW_DAY, "#a0b4d2", 1f, "#bcd2ee", 0f, fm, "#6fa8e8", 0.15f, 800f, 20f, 62f, 35f),
+                    LP("Clear Sky", "#fff4dc", 1.35f, 1f, "#a0b4d2", 1f, "#bcd2ee", 0f, fm, "#6fa8e8", 0.15f, 800f, 20f, 62f, 35f),
                     LP("Cloud Sea", "#f2f4f8", 1f, .9f, "#b8c2d0", 0.9f, "#dfe6ef", 0.01f, fm, "#cfd9e6", 0.45f, 500f, 40f, 76f, 140f),
-                    LP("Golden Haze", "#ffe2a8", 1.30f, SHADOW_DAY, "#b0a898", 0.9f, "#f0dcb4", 0.005f, fm, "#d9c79a", 0.35f, 600f, 30f, 32f, 250f),
+                    LP("Golden Haze", "#ffe2a8", 1.30f, 1f, "#b0a898", 0.9f, "#f0dcb4", 0.005f, fm, "#d9c79a", 0.35f, 600f, 30f, 32f, 250f),
                 };
             }
             if (tod == TimeOfDay.Evening)
             {
                 return new[]
                 {
-                    LP("Sunset Blaze", "#ff8a3c", 0.75f, SHADOW_DAY, "#4a2a30", 0.6f, "#8a4a48", 0.009f, fm, "#ff9b6a", 0.55f, 550f, 30f, 10f, 280f),
-                    LP("Pink Horizon", "#ffa0a0", 0.6f, SHADOW_DAY, "#4d3248", 0.55f, "#7a4c70", 0.01f, fm, "#e58aa8", 0.5f, 550f, 30f, 15f, 70f),
+                    LP("Sunset Blaze", "#ff8a3c", 0.75f, 1f, "#4a2a30", 0.6f, "#8a4a48", 0.009f, fm, "#ff9b6a", 0.55f, 550f, 30f, 10f, 280f),
+                    LP("Pink Horizon", "#ffa0a0", 0.6f, 1f, "#4d3248", 0.55f, "#7a4c70", 0.01f, fm, "#e58aa8", 0.5f, 550f, 30f, 15f, 70f),
                 };
             }
             return new[]
             {
                 LP("Moonlit Blue", "#9fb8ff", .42f, .95f, "#2a3358", .35f, "#1e2644", 0.01f, fm, "#1c2448", 0.35f, 400f, 30f, 48f, 200f),
-                LP("Storm Dark", "#7d8aa8", .3f, SHADOW_DAY, "#1e2236", .22f, "#12162a", 0.014f, fm, "#10131f", .3f, 400f, 30f, 70f, 330f),
+                LP("Storm Dark", "#7d8aa8", .3f, 1f, "#1e2236", .22f, "#12162a", 0.014f, fm, "#10131f", .3f, 400f, 30f, 70f, 330f),
                 LP("Violet Twilight", "#c08cff", .40f, .95f, "#352a5c", .3f, "#2c2050", 0.012f, fm, "#3a2a66", 0.4f, 400f, 30f, 28f, 110f),
             };
         }
@@ -1497,8 +1497,8 @@ namespace WeatherGB
             {
                 return new[]
                 {
-                    LP("Bright Noon", "#fff6e0", 1.40f, SHADOW_DAY, "#a0b4d0", 1f, "#b8cce6", 0f, fm, "#6aa4e8", 0.15f, 800f, 20f, 68f, 20f),
-                    LP("Smoggy Haze", "#ffe8c0", 1.10f, SHADOW_NIGHT, "#b4aa9a", .9f, "#c2b49a", 0.008f, fm, "#c6b89a", 0.4f, 600f, 30f, 40f, 300f),
+                    LP("Bright Noon", "#fff6e0", 1.40f, 1f, "#a0b4d0", 1f, "#b8cce6", 0f, fm, "#6aa4e8", 0.15f, 800f, 20f, 68f, 20f),
+                    LP("Smoggy Haze", "#ffe8c0", 1.10f, .95f, "#b4aa9a", .9f, "#c2b49a", 0.008f, fm, "#c6b89a", 0.4f, 600f, 30f, 40f, 300f),
                     LP("Overcast Grey", "#e8ecf2", .9f, .90f, "#aab2bf", .8f, "#b8c0cc", 0.009f, fm, "#b4bcc8", .35f, 600f, 30f, 78f, 180f),
                 };
             }
@@ -1506,8 +1506,8 @@ namespace WeatherGB
             {
                 return new[]
                 {
-                    LP("City Sunset", "#ffc36a", .8f, SHADOW_DAY, "#6b5330", .62f, "#d9b65d", 0.0095f, fm, "#ffd48c", .58f, 560f, 30f, 12f, 245f),
-                    LP("Amber Smog", "#ffb060", .6f, SHADOW_DAY, "#523a30", .55f, "#7c5a40", 0.011f, fm, "#d89050", .5f, 500f, 30f, 18f, 120f),
+                    LP("City Sunset", "#ffc36a", .8f, 1f, "#6b5330", .62f, "#d9b65d", 0.0095f, fm, "#ffd48c", .58f, 560f, 30f, 12f, 245f),
+                    LP("Amber Smog", "#ffb060", .6f, 1f, "#523a30", .55f, "#7c5a40", 0.011f, fm, "#d89050", .5f, 500f, 30f, 18f, 120f),
                 };
             }
             return new[]
@@ -1525,7 +1525,7 @@ namespace WeatherGB
             {
                 return new[]
                 {
-                    LP("Clear Coastal", "#fff8e6", 2f, SHADOW_DAY, "#c3cfdf", 1f, "#a8bcd4", 0.006f, fm, "#c3d4e6", 0.2f, 800f, 20f, 58f, 200f),
+                    LP("Clear Coastal", "#fff8e6", 2f, 1f, "#c3cfdf", 1f, "#a8bcd4", 0.006f, fm, "#c3d4e6", 0.2f, 800f, 20f, 58f, 200f),
                     LP("Grey Overcast", "#dfe5ec", 1.4f, .9f, "#aab4c2", .8f, "#98a6b8", 0.011f, fm, "#a6b2c2", .35f, 600f, 30f, 72f, 90f),
                     LP("Sea Fog Morning", "#fff0d8", 1.2f, .9f, "#b8c4d0", .8f, "#cfd8e0", 0.016f, fm, "#d8e0e8", .5f, 500f, 40f, 22f, 60f),
                 };
@@ -1534,15 +1534,15 @@ namespace WeatherGB
             {
                 return new[]
                 {
-                    LP("Sunset", "#ffa159", .6f, SHADOW_DAY, "#5d3440", .55f, "#3b3b62", 0.014f, exp, "#8b5f78", .55f, 550f, 30f, 9f, 260f),
-                    LP("Crimson Storm", "#ff6a48", .5f, SHADOW_DAY, "#48262e", .45f, "#4a2a44", 0.016f, exp, "#9a4c58", .55f, 500f, 30f, 14f, 310f),
+                    LP("Sunset", "#ffa159", .6f, 1f, "#5d3440", .55f, "#3b3b62", 0.014f, exp, "#8b5f78", .55f, 550f, 30f, 9f, 260f),
+                    LP("Crimson Storm", "#ff6a48", .5f, 1f, "#48262e", .45f, "#4a2a44", 0.016f, exp, "#9a4c58", .55f, 500f, 30f, 14f, 310f),
                 };
             }
             return new[]
             {
                 LP("Dusk Violet", "#ffbdad", .22f, .95f, "#1c1a30", .22f, "#47335c", 0.012f, fm, "#4d3861", .4f, 400f, 30f, 18f, 240f),
                 LP("Moonlit Sea", "#a8c4ff", .4f, .95f, "#263256", .35f, "#1a2848", 0.01f, fm, "#142040", .35f, 400f, 30f, 52f, 120f),
-                LP("Pitch Storm", "#8090b0", .28f, SHADOW_DAY, "#1a1e30", .2f, "#0e1222", 0.016f, fm, "#0c0f1a", .3f, 400f, 30f, 68f, 20f),
+                LP("Pitch Storm", "#8090b0", .28f, 1f, "#1a1e30", .2f, "#0e1222", 0.016f, fm, "#0c0f1a", .3f, 400f, 30f, 68f, 20f),
             };
         }
 
@@ -1553,7 +1553,7 @@ namespace WeatherGB
             {
                 return new[]
                 {
-                    LP("Bright Sea", "#fff6e0", 1.40f, SHADOW_DAY, "#a8c0dc", 1f, "#c0d8ea", 0.008f, fm, "#8cc0ec", 0.25f, 700f, 30f, 60f, 160f),
+                    LP("Bright Sea", "#fff6e0", 1.40f, 1f, "#a8c0dc", 1f, "#c0d8ea", 0.008f, fm, "#8cc0ec", 0.25f, 700f, 30f, 60f, 160f),
                     LP("Overcast Grey", "#e2e8ee", 1f, .9f, "#a8b4c0", .8f, "#aab8c6", 0.014f, fm, "#b0bcc8", .4f, 500f, 40f, 75f, 40f),
                 };
             }
@@ -1561,15 +1561,15 @@ namespace WeatherGB
             {
                 return new[]
                 {
-                    LP("Sunset Sea", "#ff9350", .7f, SHADOW_DAY, "#4e3040", .55f, "#6a4658", 0.01f, fm, "#f09068", .55f, 550f, 30f, 10f, 90f),
-                    LP("Cold Amber", "#ffb878", .55f, SHADOW_DAY, "#404458", .5f, "#56607a", 0.012f, fm, "#c08a70", .5f, 500f, 30f, 17f, 220f),
+                    LP("Sunset Sea", "#ff9350", .7f, 1f, "#4e3040", .55f, "#6a4658", 0.01f, fm, "#f09068", .55f, 550f, 30f, 10f, 90f),
+                    LP("Cold Amber", "#ffb878", .55f, 1f, "#404458", .5f, "#56607a", 0.012f, fm, "#c08a70", .5f, 500f, 30f, 17f, 220f),
                 };
             }
             return new[]
             {
                 LP("Cyan Mist", "#e5faff", 1.2f, .85f, "#b8e0fa", .95f, "#e5faff", 0.02f, fm, "#f2ffff", 1f, 400f, 60f, 55f, 30f),
                 LP("Moonlit Deep", "#9cb8f0", .40f, .95f, "#22304f", .3f, "#16223c", 0.011f, fm, "#101a32", .35f, 400f, 30f, 40f, 300f),
-                LP("Stormy Teal", "#6fa8a8", .32f, SHADOW_DAY, "#182c30", .25f, "#0f2226", 0.016f, fm, "#0c1c20", .3f, 400f, 30f, 66f, 170f),
+                LP("Stormy Teal", "#6fa8a8", .32f, 1f, "#182c30", .25f, "#0f2226", 0.016f, fm, "#0c1c20", .3f, 400f, 30f, 66f, 170f),
             };
         }
 
@@ -1580,18 +1580,18 @@ namespace WeatherGB
             {
                 return new[]
                 {
-                    LP("Misty", "#fff5e0", 1.2f, SHADOW_DAY, "#b4c0d8", .95f, "#e5faff", 0.02f, fm, "#f2ffff", 1f, 400f, 60f, 50f, 100f),
-                    LP("Sunny Fair", "#fff2d0", 1.4f, SHADOW_DAY, "#a4b8d8", 1f, "#bcd0ec", 0f, fm, "#6aa8ec", 0.15f, 800f, 20f, 66f, 330f),
-                    LP("Hazy Gold", "#ffdc98", 1.25f, SHADOW_DAY, "#b8aa98", .9f, "#ecd4a0", 0.006f, fm, "#e0c890", .35f, 600f, 30f, 30f, 210f),
+                    LP("Misty", "#fff5e0", 1.2f, 1f, "#b4c0d8", .95f, "#e5faff", 0.02f, fm, "#f2ffff", 1f, 400f, 60f, 50f, 100f),
+                    LP("Sunny Fair", "#fff2d0", 1.4f, 1f, "#a4b8d8", 1f, "#bcd0ec", 0f, fm, "#6aa8ec", 0.15f, 800f, 20f, 66f, 330f),
+                    LP("Hazy Gold", "#ffdc98", 1.25f, 1f, "#b8aa98", .9f, "#ecd4a0", 0.006f, fm, "#e0c890", .35f, 600f, 30f, 30f, 210f),
                 };
             }
             if (tod == TimeOfDay.Evening)
             {
                 return new[]
                 {
-                    LP("City Sunset", "#ffc36a", .8f, SHADOW_DAY, "#6b5330", .62f, "#d9b65d", 0.0095f, fm, "#ffd48c", .58f, 560f, 30f, 12f, 245f),
-                    LP("Carnival Sunset", "#ff8040", .75f, SHADOW_DAY, "#50303a", .6f, "#86465a", 0.009f, fm, "#ff8c66", .55f, 550f, 30f, 10f, 40f),
-                    LP("Pink Dusk", "#ff98b8", .6f, SHADOW_DAY, "#4c2e4c", .55f, "#7a4678", 0.01f, fm, "#e080b0", .5f, 550f, 30f, 16f, 200f),
+                    LP("City Sunset", "#ffc36a", .8f, 1f, "#6b5330", .62f, "#d9b65d", 0.0095f, fm, "#ffd48c", .58f, 560f, 30f, 12f, 245f),
+                    LP("Carnival Sunset", "#ff8040", .75f, 1f, "#50303a", .6f, "#86465a", 0.009f, fm, "#ff8c66", .55f, 550f, 30f, 10f, 40f),
+                    LP("Pink Dusk", "#ff98b8", .6f, 1f, "#4c2e4c", .55f, "#7a4678", 0.01f, fm, "#e080b0", .5f, 550f, 30f, 16f, 200f),
                 };
             }
             return new[]
@@ -1609,17 +1609,17 @@ namespace WeatherGB
             {
                 return new[]
                 {
-                    LP("Polar Glare", "#f4faff", 1.5f, SHADOW_DAY, "#b4c8e0", 1f, "#e0eefa", 0.007f, fm, "#b4d4f4", .3f, 800f, 30f, 35f, 150f),
+                    LP("Polar Glare", "#f4faff", 1.5f, 1f, "#b4c8e0", 1f, "#e0eefa", 0.007f, fm, "#b4d4f4", .3f, 800f, 30f, 35f, 150f),
                     LP("Flat Grey", "#dde4ec", 1f, .9f, "#aab6c4", .8f, "#b8c4d0", 0.014f, fm, "#b8c4d0", .4f, 500f, 40f, 70f, 250f),
-                    LP("Pink Polar", "#ffe0e0", 1.2f, SHADOW_DAY, "#bcaec4", .9f, "#f0d8e0", 0.01f, fm, "#e8c8d8", .4f, 600f, 30f, 14f, 30f),
+                    LP("Pink Polar", "#ffe0e0", 1.2f, 1f, "#bcaec4", .9f, "#f0d8e0", 0.01f, fm, "#e8c8d8", .4f, 600f, 30f, 14f, 30f),
                 };
             }
             if (tod == TimeOfDay.Evening)
             {
                 return new[]
                 {
-                    LP("Polar Twilight", "#ff9ab0", .6f, SHADOW_DAY, "#48385c", .5f, "#6a4c80", 0.011f, fm, "#c480b0", .5f, 550f, 30f, 7f, 300f),
-                    LP("Amber Low Sun", "#ffb070", 0.65f, SHADOW_DAY, "#4a4058", .5f, "#706078", 0.01f, fm, "#e8a078", .5f, 550f, 30f, 12f, 100f),
+                    LP("Polar Twilight", "#ff9ab0", .6f, 1f, "#48385c", .5f, "#6a4c80", 0.011f, fm, "#c480b0", .5f, 550f, 30f, 7f, 300f),
+                    LP("Amber Low Sun", "#ffb070", 0.65f, 1f, "#4a4058", .5f, "#706078", 0.01f, fm, "#e8a078", .5f, 550f, 30f, 12f, 100f),
                 };
             }
             return new[]
@@ -1703,7 +1703,7 @@ namespace WeatherGB
             RenderSettings.fogMode = FogMode.ExponentialSquared;
             RenderSettings.fogColor = new Color(0.54f, 0.39f, 0.31f);
             RenderSettings.fogDensity = 0.008f;
-            SetGameFog(new Color(1f, 0.7f, 0.5f), new Color(0.6f, 0.44f, PRETTY_CONTRAST),
+            SetGameFog(new Color(1f, 0.7f, 0.5f), new Color(0.6f, 0.44f, 0.34f),
                        0.58f, 500f, 600f, -5f, 30f);
         }
 
@@ -1713,7 +1713,7 @@ namespace WeatherGB
             Color sunColor = new Color(1f, 0.74f, 0.68f);
             float baseHue = 0.2f * brightness;
             Color ambient = new Color(0.11f, 0.1f, 0.19f) * brightness;
-            Color fog = new Color(0.28f, 0.2f, PRETTY_VIGNETTE);
+            Color fog = new Color(0.28f, 0.2f, 0.36f);
 
             int count = _directionalLights.Count;
             for (int i = 0; i < count; i++)
@@ -1733,14 +1733,14 @@ namespace WeatherGB
             RenderSettings.fogMode = FogMode.ExponentialSquared;
             RenderSettings.fogColor = fog;
             RenderSettings.fogDensity = 0.012f;
-            SetGameFog(new Color(MATERIAL_BLEND, RAIN_DEATH_LIFT, 0.38f), new Color(RAIN_DEATH_DURATION, RAIN_DEATH_LIFT, 0.38f),
+            SetGameFog(new Color(0.3f, 0.22f, 0.38f), new Color(0.32f, 0.22f, 0.38f),
                        0.4f, 500f, 400f, -5f, 30f);
         }
 
         private void ApplyTrawlerNightLighting()
         {
             Color sunColor = new Color(0.9f, 0.98f, 1f);
-            float intensity = FLASH_DURATION;
+            float intensity = 1.2f;
             Color ambient = new Color(0.72f, 0.88f, 0.98f);
             Color fog = new Color(0.9f, 0.98f, 1f);
 
@@ -1779,11 +1779,11 @@ namespace WeatherGB
             ApplyShadowStrength(SHADOW_INDOOR);
 
             RenderSettings.ambientMode = AmbientMode.Flat;
-            RenderSettings.ambientLight = new Color(0.16f, 0.15f, PRETTY_SATURATION) * brightness;
+            RenderSettings.ambientLight = new Color(0.16f, 0.15f, 0.18f) * brightness;
             RenderSettings.ambientIntensity = 1f;
             RenderSettings.reflectionIntensity = Mathf.Clamp01(0.25f * brightness);
             RenderSettings.fog = false;
-            SetGameFog(new Color(0.02f, 0.02f, 0.03f), new Color(0.04f, 0.04f, BOLT_ANIM_INTERVAL),
+            SetGameFog(new Color(0.02f, 0.02f, 0.03f), new Color(0.04f, 0.04f, 0.06f),
                        0f, 500f, 0.001f, -1000f, 0.001f);
         }
 
@@ -1862,14 +1862,14 @@ namespace WeatherGB
             RenderSettings.fogColor = new Color(0.55f, 0.7f, 0.88f);
             RenderSettings.fogDensity = 0.008f;
             SetGameFog(new Color(0.68f, 0.82f, 0.96f), new Color(0.6f, 0.76f, 0.92f),
-                       MATERIAL_BLEND, 500f, 700f, -5f, 30f);
+                       0.3f, 500f, 700f, -5f, 30f);
         }
 
         private void ApplyTimeOfDayLighting()
         {
             if (_isIndoor)
             {
-                ApplyIndoorLighting(SHADOW_DAY);
+                ApplyIndoorLighting(1f);
                 return;
             }
             if (_mapKey == "buoy")
@@ -2719,7 +2719,7 @@ namespace WeatherGB
             if (t < 0.10f) return 1f;
             if (t < 0.14f) return Mathf.Lerp(1f, 0.45f, (t - 0.10f) / 0.04f);
             if (t < 0.18f) return Mathf.Lerp(0.45f, 0.95f, (t - 0.14f) / 0.04f);
-            if (t < 1.20f)
+            if (t < FLASH_DURATION)
             {
                 float u = 1f - (t - 0.18f) / 1.02f;
                 return u * u;

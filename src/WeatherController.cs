@@ -337,9 +337,9 @@ public class WeatherController
             if (_isSubway)
             {
                 RemoveSubwayReflectionProbes();
-                // The subway path passes FLASH_DURATION, 1.2, as the normal-map strength, skips
-                // the gloss changes, and applies neither the atmosphere nor a lighting preset.
-                ApplyInteriorMaterialTweaks(FLASH_DURATION, applySurfaceTweaks: false);
+                // The subway path raises normal maps to 1.2, skips the gloss changes, and applies
+                // neither the atmosphere nor a lighting preset.
+                ApplyInteriorMaterialTweaks(1.2f, applySurfaceTweaks: false);
             }
             else
             {
@@ -564,14 +564,14 @@ public class WeatherController
     /// </summary>
     private Texture2D CreateSoftCircleTexture()
     {
-        int tex = MAX_SPLASHES;
-        var t = new Texture2D(tex, tex, TextureFormat.RGBA32, false)
+        int size = 32;
+        var t = new Texture2D(size, size, TextureFormat.RGBA32, false)
         {
             hideFlags = HideFlags.HideAndDontSave
         };
-        float center = tex / 2f;
-        for (int y = 0; y < tex; y++)
-            for (int x = 0; x < tex; x++)
+        float center = size / 2f;
+        for (int y = 0; y < size; y++)
+            for (int x = 0; x < size; x++)
             {
                 float dist = Vector2.Distance(new Vector2(x, y), new Vector2(center, center));
                 float edge = Mathf.Clamp01(1f - dist / center);
@@ -650,8 +650,8 @@ public class WeatherController
     /// </summary>
     private Texture2D CreateSnowflakeTexture()
     {
-        int width = MAX_SPLASHES;
-        int height = MAX_SPLASHES;
+        int width = 32;
+        int height = 32;
         var t = new Texture2D(width, height, TextureFormat.RGBA32, false)
         {
             hideFlags = HideFlags.HideAndDontSave,
@@ -1804,14 +1804,14 @@ public class WeatherController
     /// </summary>
     private void ResetParticleSimulation(ref ParticleSimData p, Vector3 boxCenter, bool isStartup = false)
     {
-        float xOff = UnityEngine.Random.Range(-55f, BOX_W);
-        float zOff = UnityEngine.Random.Range(-55f, BOX_W);
+        float xOff = UnityEngine.Random.Range(-BOX_W, BOX_W);
+        float zOff = UnityEngine.Random.Range(-BOX_W, BOX_W);
         // Horizontal offsets closer than 4 units to the box centre are redrawn; for example (3, 2)
         // has squared length 13, below 16, and is rejected.
         while ((xOff * xOff + zOff * zOff) < 16f)
         {
-            xOff = UnityEngine.Random.Range(-55f, BOX_W);
-            zOff = UnityEngine.Random.Range(-55f, BOX_W);
+            xOff = UnityEngine.Random.Range(-BOX_W, BOX_W);
+            zOff = UnityEngine.Random.Range(-BOX_W, BOX_W);
         }
         // Startup spreads heights over the whole box; later respawns start within 4 units of the
         // top.
@@ -2064,7 +2064,7 @@ public class WeatherController
                     if (FindSurfaceBelow(pos + Vector3.up * 1.5f, 3.5f, out latPoint, out latNormal))
                     {
                         TriggerSplash(latPoint, latNormal);
-                        p.DeathPosition = latPoint + latNormal * 0.22f;
+                        p.DeathPosition = latPoint + latNormal * RAIN_DEATH_LIFT;
                         p.DeathTimer    = RAIN_DEATH_DURATION;
                         pos = p.DeathPosition;
                         isColliding = true;
