@@ -377,9 +377,9 @@ namespace WeatherGB
         {
             try
             {
-                string modsDir = Path.Combine(Application.dataPath, "..", "UserData", "WeatherGB");
-                if (!Directory.Exists(modsDir)) Directory.CreateDirectory(modsDir);
-                _cacheFilePath = Path.Combine(modsDir, "Cache.dat");
+                string cacheDir = Path.Combine(Application.dataPath, "..", "UserData", "WeatherGB");
+                if (!Directory.Exists(cacheDir)) Directory.CreateDirectory(cacheDir);
+                _cacheFilePath = Path.Combine(cacheDir, "Cache.dat");
 
                 if (File.Exists(_cacheFilePath))
                 {
@@ -852,10 +852,10 @@ namespace WeatherGB
                 rough = rough,
                 depth = depth,
             };
-            int childCount2 = childCount > 0
+            int subForkCount = childCount > 0
                 ? UnityEngine.Random.Range(0, childCount + 1)
                 : 0;
-            for (int i = 0; i < childCount2; i++)
+            for (int i = 0; i < subForkCount; i++)
             {
                 result.children.Add(MakeBranch(
                     UnityEngine.Random.Range(0.25f, 0.8f),   // sub-forks spawn along the parent branch
@@ -988,8 +988,8 @@ namespace WeatherGB
             int count = pts.Count;
             if (count < 2) return;
 
-            float ppu = UnitsPerPixel(dist);
-            float halfW = widthPx * 0.5f * ppu;
+            float unitsPerPixel = UnitsPerPixel(dist);
+            float halfW = widthPx * 0.5f * unitsPerPixel;
 
             int vbase = _gv.Count;
 
@@ -1711,7 +1711,7 @@ namespace WeatherGB
         {
             if (brightness <= 0f) brightness = 1f;
             Color sunColor = new Color(1f, 0.74f, 0.68f);
-            float baseHue = 0.2f * brightness;
+            float intensity = 0.2f * brightness;
             Color ambient = new Color(0.11f, 0.1f, 0.19f) * brightness;
             Color fog = new Color(0.28f, 0.2f, 0.36f);
 
@@ -1720,7 +1720,7 @@ namespace WeatherGB
             {
                 Light L = _directionalLights[i];
                 if (L == null) continue;
-                L.intensity = baseHue;
+                L.intensity = intensity;
                 L.color = sunColor;
             }
             ApplyShadowStrength(SHADOW_NIGHT);
@@ -2044,8 +2044,8 @@ namespace WeatherGB
 
                         mat.EnableKeyword("_EMISSION");
 
-                        Color sky = _isTrawler ? new Color(0.3f, 0.85f, 1f) * 1.6f : Color.white * 1.25f;
-                        if (mat.HasProperty("_EmissionColor")) mat.SetColor("_EmissionColor", sky);
+                        Color emission = _isTrawler ? new Color(0.3f, 0.85f, 1f) * 1.6f : Color.white * 1.25f;
+                        if (mat.HasProperty("_EmissionColor")) mat.SetColor("_EmissionColor", emission);
 
                         if (mat.HasProperty("_FoamColor"))       mat.SetColor("_FoamColor", Color.white);
                         if (mat.HasProperty("_EdgeColor"))       mat.SetColor("_EdgeColor", Color.white);
@@ -2870,8 +2870,8 @@ namespace WeatherGB
             Vector3 lDir = new Vector3(axR * 4.5f, -_rainSpeed, azR * 4.5f);
             Vector3 velDir = lDir.normalized;
             Vector3 thickDir = Vector3.Cross(velDir, viewF).normalized;
-            float atX = thickDir.x, atY = thickDir.y, atZ = thickDir.z;
-            float bxU = velDir.x, byU = velDir.y, bzU = velDir.z;
+            float thickX = thickDir.x, thickY = thickDir.y, thickZ = thickDir.z;
+            float velX = velDir.x, velY = velDir.y, velZ = velDir.z;
 
             float swayTime = Mathf.Sin(now * 0.8f);
 
@@ -2923,7 +2923,7 @@ namespace WeatherGB
 
                 if (!hitCollision)
                 {
-                    float speedX_dt = p.Speed * dt;
+                    float speedDt = p.Speed * dt;
                     if (isSnow)
                     {
                         float t = now;
@@ -2936,27 +2936,27 @@ namespace WeatherGB
                         float swayZTerm2 = Mathf.Cos(t * p.SwayFreqZ * 1.8f + p.SwayPhaseZ * 0.7f) * 0.8f;
                         float swayZ = swayZTerm1 + swayZTerm2;
 
-                        parentBoxPos.x += swayX * speedX_dt;
-                        parentBoxPos.z += swayZ * speedX_dt;
-                        parentBoxPos.y -= 3.2f * speedX_dt;
+                        parentBoxPos.x += swayX * speedDt;
+                        parentBoxPos.z += swayZ * speedDt;
+                        parentBoxPos.y -= 3.2f * speedDt;
                     }
                     else if (isRain)
                     {
                         float driftSway = Mathf.Sin(now * 0.4f + parentBoxPos.y * 0.04f) * 1.2f + (swayTime * 0.5f);
-                        float speedX_m = (3.5f + driftSway) * speedX_dt;
-                        parentBoxPos.y -= _rainSpeed * speedX_dt;
-                        parentBoxPos.x += speedX_m * axR;
-                        parentBoxPos.y += speedX_m * ayR;
-                        parentBoxPos.z += speedX_m * azR;
+                        float drift = (3.5f + driftSway) * speedDt;
+                        parentBoxPos.y -= _rainSpeed * speedDt;
+                        parentBoxPos.x += drift * axR;
+                        parentBoxPos.y += drift * ayR;
+                        parentBoxPos.z += drift * azR;
                     }
                     else // Ash
                     {
                         float t = now;
                         float driftSway = Mathf.Sin(t * 0.4f + p.SinOffset) * 1.2f + Mathf.Sin(t * 0.9f + p.SinOffset * 1.5f) * 0.5f;
                         float driftSwayZ = Mathf.Cos(t * 0.5f + p.SinOffset * 0.8f) * 1f;
-                        parentBoxPos.x += driftSway * speedX_dt;
-                        parentBoxPos.z += driftSwayZ * speedX_dt;
-                        parentBoxPos.y -= 1.6f * speedX_dt;
+                        parentBoxPos.x += driftSway * speedDt;
+                        parentBoxPos.z += driftSwayZ * speedDt;
+                        parentBoxPos.y -= 1.6f * speedDt;
                     }
 
                     float relX = parentBoxPos.x - boxCenter.x;
@@ -3031,12 +3031,12 @@ namespace WeatherGB
                     float pThickness = _rainThickness * currentSize;
                     float pLongness = (p.Speed * _rainLongness * currentSize);
 
-                    float dThickX = atX * pThickness;
-                    float dThickY = atY * pThickness;
-                    float dThickZ = atZ * pThickness;
-                    float dLongX  = bxU * pLongness;
-                    float dLongY  = byU * pLongness;
-                    float dLongZ  = bzU * pLongness;
+                    float dThickX = thickX * pThickness;
+                    float dThickY = thickY * pThickness;
+                    float dThickZ = thickZ * pThickness;
+                    float dLongX  = velX * pLongness;
+                    float dLongY  = velY * pLongness;
+                    float dLongZ  = velZ * pLongness;
 
                     _vertices[vTexIdx].Set(rx - dThickX - dLongX, ry - dThickY - dLongY, rz - dThickZ - dLongZ);
                     _vertices[vTexIdx + 1].Set(rx + dThickX - dLongX, ry + dThickY - dLongY, rz + dThickZ - dLongZ);
@@ -3114,8 +3114,8 @@ namespace WeatherGB
                 }
             }
 
-            int zCount = _fogBillows.Length;
-            for (int i = 0; i < zCount; i++)
+            int fogCount = _fogBillows.Length;
+            for (int i = 0; i < fogCount; i++)
             {
                 ref FogData fog = ref _fogBillows[i];
                 if (fog.Transform == null) continue;
@@ -3176,8 +3176,8 @@ namespace WeatherGB
 
             if (_fogBillows != null)
             {
-                int zCount = _fogBillows.Length;
-                for (int i = 0; i < zCount; i++)
+                int fogCount = _fogBillows.Length;
+                for (int i = 0; i < fogCount; i++)
                 {
                     if (_fogBillows[i].Transform != null) DestroyGameObject(_fogBillows[i].Transform.gameObject);
                 }

@@ -1293,13 +1293,13 @@ public class WeatherController
             if (go == null) continue;
             string rName  = go.name;
             string lowerName = rName.ToLower();
-            string parentPath = r.transform.parent != null ? r.transform.parent.name.ToLower() : "";
+            string parentName = r.transform.parent != null ? r.transform.parent.name.ToLower() : "";
             
             // A renderer counts as water by its own name or its parent's name; actors never count
             // by name, though their materials can still match by material name below.
             bool isWaterContext = !IsActorRenderer(rName) && (
                 lowerName.Contains("water") || lowerName.Contains("ocean") || lowerName.Contains("sea") ||
-                lowerName.Contains("foam")  || parentPath.Contains("water") || parentPath.Contains("ocean"));
+                lowerName.Contains("foam")  || parentName.Contains("water") || parentName.Contains("ocean"));
 
             Il2CppReferenceArray<Material> sharedMats = r.sharedMaterials;
             if (sharedMats == null) continue;

@@ -122,13 +122,13 @@ namespace WeatherGB
             }
             else
             {
-                bool isRoofOrAlley = lowerName.Contains("roof") || lowerName.Contains("wheel");
+                bool isRoofOrWheel = lowerName.Contains("roof") || lowerName.Contains("wheel");
 
                 if (isCrane)
                 {
                     time = UnityEngine.Random.value > 0.5f ? TimeOfDay.Day : TimeOfDay.Night;
                 }
-                else if (isRoofOrAlley)
+                else if (isRoofOrWheel)
                 {
                     float tRand = UnityEngine.Random.value;
                     if (tRand <= 0.62f) time = TimeOfDay.Evening;
