@@ -125,7 +125,7 @@ namespace WeatherGB
 
         // Splashes
         /// <summary>
-        /// optimization:uses fixed size circular buffer for splash particles
+        /// Fixed-size circular buffer of splash particles, reused instead of allocated.
         /// </summary>
         private SplashInstance[] _splashCircularBuffer;
         private int _nextSplashIndex = 0;
@@ -2504,7 +2504,7 @@ namespace WeatherGB
         {
             if (clip == null) return 1.0f;
 
-            String name = clip.name.ToLower();
+            string name = clip.name.ToLower();
             if (name.Contains("2")) return UnityEngine.Random.Range(0.42f, 0.48f);
             if (name.Contains("1")) return UnityEngine.Random.Range(1.0f, 1.15f);
             return UnityEngine.Random.Range(0.8f, 0.9f);
@@ -2926,14 +2926,13 @@ namespace WeatherGB
                     float speedDt = p.Speed * dt;
                     if (isSnow)
                     {
-                        float t = now;
-                        float swayTerm1 = Mathf.Sin(t * p.SwayFreqX + p.SwayPhaseX) * 1.5f;
-                        float swayTerm2 = Mathf.Sin(t * p.SwayFreqX * 2.1f + p.SwayPhaseX * 1.3f) * 0.6f;
-                        float swayTerm3 = Mathf.Sin(t * p.SwayFreqX * 0.4f + p.SwayPhaseX * 0.7f) * 2.0f;
+                        float swayTerm1 = Mathf.Sin(now * p.SwayFreqX + p.SwayPhaseX) * 1.5f;
+                        float swayTerm2 = Mathf.Sin(now * p.SwayFreqX * 2.1f + p.SwayPhaseX * 1.3f) * 0.6f;
+                        float swayTerm3 = Mathf.Sin(now * p.SwayFreqX * 0.4f + p.SwayPhaseX * 0.7f) * 2.0f;
                         float swayX = swayTerm1 + swayTerm2 + swayTerm3;
 
-                        float swayZTerm1 = Mathf.Cos(t * p.SwayFreqZ + p.SwayPhaseZ) * 1.5f;
-                        float swayZTerm2 = Mathf.Cos(t * p.SwayFreqZ * 1.8f + p.SwayPhaseZ * 0.7f) * 0.8f;
+                        float swayZTerm1 = Mathf.Cos(now * p.SwayFreqZ + p.SwayPhaseZ) * 1.5f;
+                        float swayZTerm2 = Mathf.Cos(now * p.SwayFreqZ * 1.8f + p.SwayPhaseZ * 0.7f) * 0.8f;
                         float swayZ = swayZTerm1 + swayZTerm2;
 
                         parentBoxPos.x += swayX * speedDt;
@@ -2951,9 +2950,8 @@ namespace WeatherGB
                     }
                     else // Ash
                     {
-                        float t = now;
-                        float driftSway = Mathf.Sin(t * 0.4f + p.SinOffset) * 1.2f + Mathf.Sin(t * 0.9f + p.SinOffset * 1.5f) * 0.5f;
-                        float driftSwayZ = Mathf.Cos(t * 0.5f + p.SinOffset * 0.8f) * 1f;
+                        float driftSway = Mathf.Sin(now * 0.4f + p.SinOffset) * 1.2f + Mathf.Sin(now * 0.9f + p.SinOffset * 1.5f) * 0.5f;
+                        float driftSwayZ = Mathf.Cos(now * 0.5f + p.SinOffset * 0.8f) * 1f;
                         parentBoxPos.x += driftSway * speedDt;
                         parentBoxPos.z += driftSwayZ * speedDt;
                         parentBoxPos.y -= 1.6f * speedDt;
@@ -3056,9 +3054,6 @@ namespace WeatherGB
                     float axFh = axF * sizeHalf;
                     float ayFh = ayF * sizeHalf;
                     float azFh = azF * sizeHalf;
-                    float axUu = axU * sizeHalf;
-                    float ayUu = ayU * sizeHalf;
-                    float azUu = azU * sizeHalf;
 
                     // Vertices relative to camera are exactly centered locally at [rx, ry, rz]!
                     _vertices[vTexIdx].Set(rx - axRh - axUh, ry - ayRh - ayUh, rz - azRh - azUh);
@@ -3066,10 +3061,10 @@ namespace WeatherGB
                     _vertices[vTexIdx + 2].Set(rx - axRh + axUh, ry - ayRh + ayUh, rz - azRh + azUh);
                     _vertices[vTexIdx + 3].Set(rx + axRh + axUh, ry + ayRh + ayUh, rz + azRh + azUh);
 
-                    _vertices[vTexIdx + 4].Set(rx - axFh - axUu, ry - ayFh - ayUu, rz - azFh - azUu);
-                    _vertices[vTexIdx + 5].Set(rx + axFh - axUu, ry + ayFh - ayUu, rz + azFh - azUu);
-                    _vertices[vTexIdx + 6].Set(rx - axFh + axUu, ry - ayFh + ayUu, rz - azFh + azUu);
-                    _vertices[vTexIdx + 7].Set(rx + axFh + axUu, ry + ayFh + ayUu, rz + azFh + azUu);
+                    _vertices[vTexIdx + 4].Set(rx - axFh - axUh, ry - ayFh - ayUh, rz - azFh - azUh);
+                    _vertices[vTexIdx + 5].Set(rx + axFh - axUh, ry + ayFh - ayUh, rz + azFh - azUh);
+                    _vertices[vTexIdx + 6].Set(rx - axFh + axUh, ry - ayFh + ayUh, rz - azFh + azUh);
+                    _vertices[vTexIdx + 7].Set(rx + axFh + axUh, ry + ayFh + ayUh, rz + azFh + azUh);
                 }
             }
 
@@ -3302,7 +3297,7 @@ namespace WeatherGB
         {
             public float t, angleDeg, side, lenFactor, widthPx, alphaMul, rough;
             public int depth;
-            public List<WeatherController.BranchSkeleton> children = new List<WeatherController.BranchSkeleton>();
+            public List<BranchSkeleton> children = new List<BranchSkeleton>();
         }
 
         private class BoltSkeleton
@@ -3311,7 +3306,7 @@ namespace WeatherGB
             public float widthPx, rough;
             public int depth;
             public float dist;
-            public List<WeatherController.BranchSkeleton> branches = new List<WeatherController.BranchSkeleton>();
+            public List<BranchSkeleton> branches = new List<BranchSkeleton>();
         }
 
         // Pre-allocated circular ring storage for splash discs!

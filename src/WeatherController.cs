@@ -22,7 +22,6 @@ using Color = UnityEngine.Color;
 using Scene = UnityEngine.SceneManagement.Scene;
 using HideFlags = UnityEngine.HideFlags;
 using FogMode = UnityEngine.FogMode;
-using Il2CppType = Il2CppInterop.Runtime.Il2CppType;
 
 namespace WeatherGB;
 
@@ -405,7 +404,7 @@ public class WeatherController
         }
 
         // Snow gets 14 fog quads, rain and ash 9.
-        int billowCount = Math.Max(_type == WeatherType.Snow ? 14 : 9, 2);
+        int billowCount = _type == WeatherType.Snow ? 14 : 9;
         _fogBillows = new FogData[billowCount];
         for (int i = 0; i < billowCount; i++)
         {
@@ -2007,12 +2006,11 @@ public class WeatherController
                 // particle's own frequencies and phases, falling 3.2 units per second times Speed.
                 if (isSnowType)
                 {
-                    float pTime = time;
-                    float sX = Mathf.Sin(pTime * p.SwayFreqX + p.SwayPhaseX) * 1.5f +
-                               Mathf.Sin(pTime * p.SwayFreqX * 2.1f + p.SwayPhaseX * 1.3f) * 0.6f +
-                               Mathf.Sin(pTime * p.SwayFreqX * 0.4f + p.SwayPhaseX * 0.7f) * 2.0f;
-                    float sZ = Mathf.Cos(pTime * p.SwayFreqZ + p.SwayPhaseZ) * 1.5f +
-                               Mathf.Cos(pTime * p.SwayFreqZ * 1.8f + p.SwayPhaseZ * 0.7f) * 0.8f;
+                    float sX = Mathf.Sin(time * p.SwayFreqX + p.SwayPhaseX) * 1.5f +
+                               Mathf.Sin(time * p.SwayFreqX * 2.1f + p.SwayPhaseX * 1.3f) * 0.6f +
+                               Mathf.Sin(time * p.SwayFreqX * 0.4f + p.SwayPhaseX * 0.7f) * 2.0f;
+                    float sZ = Mathf.Cos(time * p.SwayFreqZ + p.SwayPhaseZ) * 1.5f +
+                               Mathf.Cos(time * p.SwayFreqZ * 1.8f + p.SwayPhaseZ * 0.7f) * 0.8f;
                     pos.x  += sX * speedDt;
                     pos.z  += sZ * speedDt;
                     pos.y  -= 3.2f * speedDt;
@@ -2032,10 +2030,9 @@ public class WeatherController
                 {
                     // Ash drifts on slow sines keyed by SinOffset and falls 1.6 units per second
                     // times Speed, half the snow rate.
-                    float fTime = time;
-                    float xSway = Mathf.Sin(fTime * 0.4f + p.SinOffset) * 1.2f +
-                                  Mathf.Sin(fTime * 0.9f + p.SinOffset * 1.5f) * 0.5f;
-                    float zSway = Mathf.Cos(fTime * 0.5f + p.SinOffset * 0.8f) * 1.0f;
+                    float xSway = Mathf.Sin(time * 0.4f + p.SinOffset) * 1.2f +
+                                  Mathf.Sin(time * 0.9f + p.SinOffset * 1.5f) * 0.5f;
+                    float zSway = Mathf.Cos(time * 0.5f + p.SinOffset * 0.8f) * 1.0f;
                     pos.x += xSway * speedDt;
                     pos.z += zSway * speedDt;
                     pos.y -= 1.6f * speedDt;
