@@ -43,7 +43,7 @@ namespace WeatherGB
         private const float RAIN_DEATH_DURATION = 0.32f; // seconds of the death fade
         private const float RAIN_DEATH_LIFT     = 0.22f; // units above the surface while dying
 
-        // ---- Lightning: timing, animation, light ----
+        // ---- Flash, lighting, material and post-processing tunables ----
         private const float FLASH_DURATION = 1.2f;
         private const float MATERIAL_BLEND = 0.3f;
         private const float SHADOW_DAY = 1f;
@@ -2577,7 +2577,7 @@ namespace WeatherGB
                 }
                 else return null;
 
-                var clip = AudioClip.Create(Path.GetFileNameWithoutExtension(filePath), frames, (int)ch, (int)rate, false);
+                var clip = AudioClip.Create(Path.GetFileNameWithoutExtension(filePath), frames, ch, (int)rate, false);
                 clip.hideFlags = HideFlags.HideAndDontSave;
                 clip.SetData(data, 0);
                 return clip;

@@ -1697,7 +1697,7 @@ public class WeatherController
 
             // The clip length is given in frames per channel, and SetData takes the interleaved
             // samples.
-            AudioClip clip = AudioClip.Create(Path.GetFileNameWithoutExtension(filePath), frameCount, (int)numChannels, (int)sampleRate, false);
+            AudioClip clip = AudioClip.Create(Path.GetFileNameWithoutExtension(filePath), frameCount, numChannels, (int)sampleRate, false);
             clip.hideFlags = HideFlags.HideAndDontSave;
             clip.SetData(floats, 0);
             return clip;
