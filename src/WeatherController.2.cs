@@ -202,8 +202,6 @@ namespace WeatherGB
         private float _originalFogDensity;
         private bool _lightsCached;
         private readonly HashSet<Material> _modifiedMaterials = new HashSet<Material>();
-        private readonly Dictionary<Material, Color> _originalWaterEmission = new Dictionary<Material, Color>();
-        private readonly Dictionary<Material, Color> _originalWaterFoam = new Dictionary<Material, Color>();
         private readonly Dictionary<Material, Material> _originalWaterMaterials = new Dictionary<Material, Material>();
         // Originals for the interior + surface material tweaks. Cached per material
         // on first touch so Destroy can restore everything.
@@ -2037,10 +2035,6 @@ namespace WeatherGB
                     {
                         // Cache original values so unapply can restore them exactly.
                         if (!_originalWaterMaterials.ContainsKey(mat)) _originalWaterMaterials[mat] = new Material(mat);
-                        if (!_originalWaterEmission.ContainsKey(mat) && mat.HasProperty("_EmissionColor"))
-                            _originalWaterEmission[mat] = mat.GetColor("_EmissionColor");
-                        if (!_originalWaterFoam.ContainsKey(mat) && mat.HasProperty("_FoamColor"))
-                            _originalWaterFoam[mat] = mat.GetColor("_FoamColor");
 
                         mat.EnableKeyword("_EMISSION");
 
@@ -3223,12 +3217,6 @@ namespace WeatherGB
                 UnityEngine.Object.Destroy(kv.Value);
             }
             _originalWaterMaterials.Clear();
-            foreach (var kv in _originalWaterEmission)
-                if (kv.Key != null && kv.Key.HasProperty("_EmissionColor")) kv.Key.SetColor("_EmissionColor", kv.Value);
-            foreach (var kv in _originalWaterFoam)
-                if (kv.Key != null && kv.Key.HasProperty("_FoamColor")) kv.Key.SetColor("_FoamColor", kv.Value);
-            _originalWaterEmission.Clear();
-            _originalWaterFoam.Clear();
 
             // Restore the normal-map and surface values we changed so ending a weather
             // type returns the map to its stock look.

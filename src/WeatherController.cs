@@ -213,8 +213,6 @@ public class WeatherController
     /// Each dictionary keeps the value a material had the first time it was changed; Destroy writes
     /// these back and clears them.
     /// </summary>
-    private readonly Dictionary<Material, Color> _originalWaterEmission = new Dictionary<Material, Color>();
-    private readonly Dictionary<Material, Color> _originalWaterFoam = new Dictionary<Material, Color>();
     private readonly Dictionary<Material, Material> _originalWaterMaterials = new Dictionary<Material, Material>();
     private readonly Dictionary<Material, float> _originalBumpScales = new Dictionary<Material, float>();
     private readonly Dictionary<Material, float> _originalNormalScales = new Dictionary<Material, float>();
@@ -1310,13 +1308,10 @@ public class WeatherController
                 string matName = mat.name.ToLower();
                 bool isWaterMat = matName.Contains("water") || matName.Contains("ocean") || matName.Contains("sea") || matName.Contains("foam");
 
-                // For water a copy of the whole material is kept for Destroy, besides the
-                // _EmissionColor and _FoamColor originals.
+                // For water a copy of the whole material is kept for Destroy.
                 if (isWaterContext || isWaterMat)
                 {
                     if (!_originalWaterMaterials.ContainsKey(mat)) _originalWaterMaterials[mat] = new Material(mat);
-                    if (!_originalWaterEmission.ContainsKey(mat) && mat.HasProperty("_EmissionColor")) _originalWaterEmission[mat] = mat.GetColor("_EmissionColor");
-                    if (!_originalWaterFoam.ContainsKey(mat) && mat.HasProperty("_FoamColor")) _originalWaterFoam[mat] = mat.GetColor("_FoamColor");
 
                     mat.EnableKeyword("_EMISSION");
                     // The trawler gets a cyan emission at 1.6 times strength, other scenes white
@@ -2326,18 +2321,14 @@ public class WeatherController
             }
         }
 
-        // Water materials get all their properties and keywords back from their copies; the
-        // colours are written back only where the material still exists and has the property.
+        // Water materials that still exist get all their properties and keywords back from their
+        // copies.
         foreach (var kvp in _originalWaterMaterials)
         {
             if (kvp.Key != null) kvp.Key.CopyPropertiesFromMaterial(kvp.Value);
             UnityEngine.Object.Destroy(kvp.Value);
         }
         _originalWaterMaterials.Clear();
-        foreach (var kvp in _originalWaterEmission) { if (kvp.Key != null && kvp.Key.HasProperty("_EmissionColor")) kvp.Key.SetColor("_EmissionColor", kvp.Value); }
-        foreach (var kvp in _originalWaterFoam) { if (kvp.Key != null && kvp.Key.HasProperty("_FoamColor")) kvp.Key.SetColor("_FoamColor", kvp.Value); }
-        _originalWaterEmission.Clear();
-        _originalWaterFoam.Clear();
 
         // Each store is restored and emptied; clearing _modifiedMaterials lets a later controller
         // record fresh originals.
